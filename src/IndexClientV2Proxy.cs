@@ -346,6 +346,29 @@ namespace LightboxCoreImpl
             }
         }
 
+        private async Task<string> getModelViewFilterQueryAsync(Guid projectId, string versionUrn, string modelViewName)
+        {
+            string viewFilterQuery = DefaultJsonQuery;
+            if (!string.IsNullOrEmpty(modelViewName))
+            {
+                IndexVersionsQueryRequest indexRequest = new IndexVersionsQueryRequest
+                {
+                    Versions = new List<Versions> { new Versions { VersionUrn = versionUrn } }
+                };
+                IndexJobStatus jobStatus = (await Utils.PostIndexJobAndWait(_indexingServiceV2Client, projectId, indexRequest, QueryTimeout))?.FirstOrDefault();
+                if (null != jobStatus)
+                {
+                    IndexManifestDef manifest = await _indexingServiceV2Client.GetIndexManifestAsync(projectId, jobStatus.IndexId);
+                    string viewId = Utils.Get3DViewablesInIndex(manifest).FirstOrDefault(x => x.Value == modelViewName).Key;
+                    if (null != viewId)
+                    {
+                        viewFilterQuery = GetViewFilterQueryString(viewId);
+                    }
+                }
+            }
+            return viewFilterQuery;
+        }
+
         private string GetViewFilterQueryString(string viewId)
         {
             return // Exclude geometry hash we do not want to include null and look for the particular view id

@@ -76,6 +76,11 @@ namespace LightboxCoreImpl
         /// </summary>
         public static int MinRetryWaitTime { get; } = 5; //>= 5 seconds
 
+        /// <summary>
+        /// How long the index client waits for an answer of the index service
+        /// </summary>
+        public static TimeSpan IndexClientRequestTimeout { get; } = TimeSpan.FromSeconds(100);
+
         public async Task<HttpResponseMessage> CallForgeEndpoint(
             string requestUri, string region = "", string cookie = "",
             bool automaticDecompression = true)

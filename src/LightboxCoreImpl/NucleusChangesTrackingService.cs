@@ -1,8 +1,6 @@
 using Autodesk.Nucleus.Index.Client.V2;
 using Autodesk.Nucleus.Index.Entities.V2;
 using LightboxCore;
-using LightboxCoreImpl.Common;
-using LightboxCoreImpl.Generated;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -12,7 +10,6 @@ using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using static LightboxCore.Services.IAccessTokenProvider;
 
 namespace LightboxCoreImpl
 {
@@ -20,7 +17,7 @@ namespace LightboxCoreImpl
    {
 		private IDMApiProxy _itemsApiClient = null;
 
-		private static ServiceEnvironment SvcEnvironment { get; set; } = ServiceEnvironment.production;
+		private static ServiceEnvironment SvcEnvironment { get; set; } = ServiceEnvironment.Production;
 
 		public struct ItemVersions
       {
@@ -801,7 +798,7 @@ namespace LightboxCoreImpl
 				throw new System.InvalidOperationException("Unable to access associations repository");
 			}
 
-			var assoc = assocsRepo.FindByExternalReferenceId(nReferenceId).Where(x => string.Compare(x.ExternalId, externalId, true) == 0).FirstOrDefault();
+			var assoc = assocsRepo.FindByExternalReferenceId(nReferenceId)?.Where(x => string.Compare(x.ExternalId, externalId, true) == 0).FirstOrDefault();
 
 			if (assoc != null)
 			{
@@ -870,7 +867,7 @@ namespace LightboxCoreImpl
 
 		private async Task<List<IndexJobStatus>> PostIndexJobAndWait(Guid projUid, IndexVersionsQueryRequest req, double timeoutSecs)
 		{
-			return await Common.Utils.PostIndexJobAndWait(IndexSvcClientProxy.IndexingServiceClient, projUid, req, timeoutSecs);
+			return await Utils.PostIndexJobAndWait(IndexSvcClientProxy.IndexingServiceClient, projUid, req, timeoutSecs);
 		}
 		#endregion
 	}

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using LightboxCore.Model;
 
 using Autodesk.Nucleus.Index.Client.V2;
-using Autodesk.Nucleus.Index.Client.V2.Api;
 
 namespace LightboxCoreImpl
 {

@@ -1,0 +1,11 @@
+namespace LightboxCore
+{
+    /// <summary>
+    /// The Forge environments
+    /// </summary>
+    public enum ServiceEnvironment
+    {
+        Production,
+        Staging
+    }
+}
