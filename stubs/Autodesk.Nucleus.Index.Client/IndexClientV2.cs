@@ -46,7 +46,7 @@ namespace Autodesk.Nucleus.Index.Client.V2
 
         public async Task<DiffJobStatusBatch> PostDiffJobsBatchStatusAsync(bool useCache, DiffVersionsQueryRequest request, Guid projectId)
         {
-            return JsonConvert.DeserializeObject<DiffJobStatusBatch>(await SendAsync(HttpMethod.Post, $"v2/projects/{projectId}/diffs:batch-status?useCache={useCache.ToString().ToLower()}", request, _client.Timeout));
+            return JsonConvert.DeserializeObject<DiffJobStatusBatch>(await SendAsync(HttpMethod.Post, $"v2/projects/{projectId}/diffs:batch-status", request, _client.Timeout));
         }
 
         public async Task<DiffIndexDef> GetDiffPropertiesAsync(Guid projectId, string diffId)
