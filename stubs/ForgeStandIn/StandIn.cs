@@ -321,20 +321,16 @@ namespace ForgeStandIn
             {
                 current.TryGetValue(strExternalId, out JsonObject cur);
                 previous.TryGetValue(strExternalId, out JsonObject prev);
-                JsonObject line = DiffValues(cur ?? prev);
-                string strType = null == prev ? "added" : null == cur ? "removed" : "modified";
-                if (null == cur)
-                {
-                    line = new JsonObject { ["externalId"] = strExternalId };
-                }
-                else if (null != prev && JsonNode.DeepEquals(line, DiffValues(prev)))
+                JsonObject line = null == cur ? new JsonObject { ["externalId"] = strExternalId } : DiffValues(cur);
+                JsonObject prevValues = null == prev ? null : DiffValues(prev);
+                if (null != cur && null != prev && JsonNode.DeepEquals(line, prevValues))
                 {
                     continue;
                 }
-                line["type"] = strType;
-                if (null != prev)
+                line["type"] = null == prev ? "added" : null == cur ? "removed" : "modified";
+                if (null != prevValues)
                 {
-                    line["prev"] = DiffValues(prev);
+                    line["prev"] = prevValues;
                 }
                 lines.Add(line);
             }
