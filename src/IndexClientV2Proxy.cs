@@ -238,6 +238,7 @@ namespace LightboxCoreImpl
                     catch (System.Exception e)
                     {
                         Console.WriteLine("Lightbox : GetIndexQueryPropertiesAsListOfObjectsAsync : Error deserializing json object: " + e.Message);
+                        throw;
                     }
                 }
             }

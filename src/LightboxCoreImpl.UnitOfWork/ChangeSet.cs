@@ -434,6 +434,10 @@ namespace LightboxCoreImpl.UnitOfWork
 							repoData.EntsModified[strOldHash] = new OldNew<T> { Old = e.Old, New = e.New }; ;
 						}
 					}
+					else
+					{
+						repoData.EntsAdded[strOldHash] = e.New;
+					}
 				}
 			}
 		}

@@ -216,6 +216,10 @@ namespace LightboxCoreImpl
                     {
                         objs = objs[0].Objects;
                     }
+                    else
+                    {
+                        objs = new List<ModelViewMetadataResponse.ModelViewObject>();
+                    }
                 }
 
                 // add root
@@ -322,9 +326,9 @@ namespace LightboxCoreImpl
 
         private static ServiceEnvironment _svcEnvironment { get; set; } = ServiceEnvironment.Production;
         public static string ClientBasePath { get; set; } = new ForgeApiEndpoints(_svcEnvironment).BasePath;
-        private static double _timeoutSec = Engine.Client.ForgeAPIConfiguration.Timeout;
+        private static double _timeoutSec => Engine.Client?.ForgeAPIConfiguration?.Timeout ?? 0;
         private static double _delaySec = 5;
-        private static int _triesNo = Convert.ToInt32(_timeoutSec / _delaySec);
+        private static int _triesNo => Convert.ToInt32(_timeoutSec / _delaySec);
 
         #endregion Properties
     }

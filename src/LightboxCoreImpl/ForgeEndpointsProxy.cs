@@ -29,7 +29,7 @@ namespace LightboxCoreImpl
             // custom http client for Content-Encoding
             bool AutomaticDecompression = false;
             _httpClientNoDecompression = new HttpClient(new ForgeClientDelegatingHandler(
-                                                () => Engine.Client.ForgeAPIConfiguration.AccessToken,
+                                                () => authFn(),
                                                 AutomaticDecompression));
         }
 

@@ -17,7 +17,7 @@ namespace LightboxCoreImpl
    {
 		private IDMApiProxy _itemsApiClient = null;
 
-		private static ServiceEnvironment SvcEnvironment { get; set; } = ServiceEnvironment.Production;
+		private ServiceEnvironment SvcEnvironment { get; set; } = ServiceEnvironment.Production;
 
 		public struct ItemVersions
       {
@@ -90,6 +90,7 @@ namespace LightboxCoreImpl
       {
          IndexSvcClientProxy = copy.IndexSvcClientProxy;
          _itemsApiClient = copy._itemsApiClient;
+         SvcEnvironment = copy.SvcEnvironment;
          _timeout = copy._timeout;
       }
 
@@ -396,6 +397,7 @@ namespace LightboxCoreImpl
                throw new JobFailedException(string.Format("Unsupported file format (unstable ids between versions)")) { Reason = JobFailedException.FailureReason.UnsupportedFormat };
             }
 
+            string strQuery = JsonQuery;
             if (!string.IsNullOrEmpty(modelViewName))
             {
                string prevViewId = Utils.Get3DViewablesInIndex(indexManifests[0]).Where(x => x.Value == modelViewName).FirstOrDefault().Key;
@@ -404,6 +406,7 @@ namespace LightboxCoreImpl
             }
 
 				var sqlBinaryExpr = Utils.GetSqlBinaryExpression(JsonQuery);
+				JsonQuery = strQuery;
 
             var diffReq = new DiffVersionsQueryRequest();
 				diffReq.Diffs = new List<Diffs>()
@@ -488,15 +491,12 @@ namespace LightboxCoreImpl
 
 		private bool IsSupportedFile(List<IndexManifestDef> indexManifests)
 		{
-			bool bIndexSourcesAreOk = false;
+			bool bIndexSourcesAreOk = indexManifests.Count > 0;
 			foreach (var manifest in indexManifests)
 			{
-				if (manifest?.SeedFiles?.Count > 0)
+				if (!(manifest?.SeedFiles?.Count > 0) || manifest.SeedFiles[0].IsInputFileSupported != true)
 				{
-					if (manifest.SeedFiles[0].IsInputFileSupported == true)
-					{
-						bIndexSourcesAreOk = true;
-					}
+					bIndexSourcesAreOk = false;
 				}
 			}
 			return bIndexSourcesAreOk;
@@ -818,9 +818,9 @@ namespace LightboxCoreImpl
 						assoc.Version = refItem.LastKnownVersion;
 					}
 				}
-			}
 
-			assocsRepo.Update(assoc);
+				assocsRepo.Update(assoc);
+			}
 
 			return bSuccessfullyRemoved;
 		}

@@ -111,7 +111,9 @@ namespace Lightbox.Tests
             Assert.Equal("Mark D2>D2b | box > | Level 1 3D, {3D}", Change(changes.Find(nReferenceId, "door-202")));
             Assert.Equal(ChangeTypeEnum.ChangeTypeCreated, changes.Find(nReferenceId, "door-202").ChangeType);
 
-            Changes between = await tracker.GetChangesBetweenVersionsAsync(strLightboxProject, nReferenceId, new VersionInfo { VersionNumber = 3 }, new VersionInfo { VersionNumber = 1 }, null, new CreatedOnly());
+            Changes between = await tracker.GetChangesBetweenVersionsAsync(strLightboxProject, nReferenceId, new VersionInfo { VersionNumber = 3 }, new VersionInfo { VersionNumber = 1 }, "Level 1 3D", new CreatedOnly());
+            Assert.Equal(new[] { "door-202" }, between.ElementChanges.Select(x => x.ExternalId));
+            between = await tracker.GetChangesBetweenVersionsAsync(strLightboxProject, nReferenceId, new VersionInfo { VersionNumber = 3 }, new VersionInfo { VersionNumber = 1 }, null, new CreatedOnly());
             Assert.Equal(new[] { "door-202", "window-301" }, between.ElementChanges.Select(x => x.ExternalId).OrderBy(x => x));
 
             Assert.True(tracker.AcknowledgeObjectChanges(strLightboxProject, nReferenceId, "door-202"));

@@ -43,6 +43,7 @@ namespace Lightbox.Tests
             changes.Add(new ChangeInfo(rf.Id, 1, "ext", 1, null, ChangeTypeEnum.ChangeTypeModified));
             Assert.Equal(ChangeTypeEnum.ChangeTypeModified, changes.Find(rf.Id, "ext").ChangeType);
 
+            Assert.False(assocs.Remove(new Association { LocalId = "other", ReferenceId = rf.Id, ExternalId = "ext" }));
             Assert.True(assocs.Remove(assoc));
             Assert.Null(assocs.FindByLocalId("local"));
             Assert.True(rules.Remove(rulesSet));

@@ -52,7 +52,8 @@ namespace Lightbox.Tests
             var helper = new RecordingCommitHelper();
             using (var uow = new UnitOfWork(strProject, helper))
             {
-                refs.Add(new Reference { ProjectId = "b.p", LineageId = "added" });
+                Reference added = refs.Add(new Reference { ProjectId = "b.p", LineageId = "added" });
+                Assert.True(refs.Update(new Reference(added) { LastKnownVersion = 7 }));
                 uow.Commit();
             }
             int nAddedId = refs.FindReferenceId("b.p", "added");
@@ -63,7 +64,7 @@ namespace Lightbox.Tests
             Assert.True(cs.GetInverse().ApplyChanges());
             Assert.Equal(-1, refs.FindReferenceId("b.p", "added"));
             Assert.True(cs.ApplyChanges());
-            Assert.Equal(nAddedId, refs.FindReferenceId("b.p", "added"));
+            Assert.Equal(7, refs.FindById(nAddedId).LastKnownVersion);
             Assert.True(cs.UndoChanges());
             Assert.Empty(refs);
             Engine.DataEngine.CloseProject(strProject);

@@ -34,5 +34,18 @@ namespace Lightbox.Tests
             Assert.Null(repo.GetRuleById(added.Id));
             Assert.Equal(new[] { removed.Id }, repo.GetRulesIds());
         }
+
+        [Fact]
+        public void AFailedSaveOrReadIsReportedAndTheFileIsKept()
+        {
+            string strFolder = Directory.CreateTempSubdirectory().FullName;
+            XMLRuleRepository repo = Reload(Path.Combine(strFolder, "missing"));
+            Assert.Throws<DirectoryNotFoundException>(() => repo.Add(new Rule { Id = Guid.NewGuid() }));
+
+            File.WriteAllText(Path.Combine(strFolder, "rules.xml"), "not a rules file");
+            Assert.ThrowsAny<InvalidOperationException>(() => Reload(strFolder));
+            Assert.ThrowsAny<InvalidOperationException>(() => XMLRuleRepository.GetInstance());
+            Assert.Equal("not a rules file", File.ReadAllText(Path.Combine(strFolder, "rules.xml")));
+        }
     }
 }

@@ -179,7 +179,8 @@ namespace LightboxCoreImpl
                 }
                 catch (Exception)
                 {
-                    // swallow
+                    // let the caller know the rules were not saved
+                    throw;
                 }
             }
         }
@@ -198,7 +199,9 @@ namespace LightboxCoreImpl
                 }
                 catch (Exception)
                 {
-                    // swallow
+                    // an unreadable file must not be taken for an empty one and overwritten
+                    Instance = null;
+                    throw;
                 }
             }
             return _rules;

@@ -209,11 +209,10 @@ namespace LightboxCoreImpl.MemoryRepositoryImpl
 
                 if (null != lstByExtId && lstByExtId.Any())
                 {
-                    bResult = true;
-
                     Association removedEntity = lstByExtId.Find(x => x.LocalId == entity.LocalId);
                     if (null != removedEntity)
                     {
+                        bResult = true;
                         lstByExtId.Remove(removedEntity);
 
                         if (lstByExtId.Count < 1)
