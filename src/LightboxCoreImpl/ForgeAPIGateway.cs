@@ -251,14 +251,14 @@ namespace LightboxCoreImpl
 
         private static TreeNode<ModelViewObjectData> CreateObjectNode(ModelViewMetadataResponse.ModelViewObject obj, bool createDeepHierarchy = true)
         {
-            ModelViewObjectData nsmvod = new ModelViewObjectData()
+            ModelViewObjectData objData = new ModelViewObjectData()
             {
                 InternalId = obj.ObjectId,
                 Name = obj.Name
             };
 
             // depth-first: create child hierarchy
-            TreeNode<ModelViewObjectData> node = new TreeNode<ModelViewObjectData>(nsmvod);
+            TreeNode<ModelViewObjectData> node = new TreeNode<ModelViewObjectData>(objData);
             if (createDeepHierarchy && obj.Objects != null)
             {
                 foreach (var childObj in obj.Objects)

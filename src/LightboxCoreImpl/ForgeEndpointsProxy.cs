@@ -114,12 +114,12 @@ namespace LightboxCoreImpl
                 if (response?.StatusCode == (HttpStatusCode)429 &&
                     tryNo < MaxQueryRetries - 1) // Too Many Requests
                 {
-                    var waityTimeSpan = response?.Headers?.RetryAfter?.Delta;
-                    if (waityTimeSpan == null || waityTimeSpan < new TimeSpan(0, 0, MinRetryWaitTime))
+                    var waitTimeSpan = response?.Headers?.RetryAfter?.Delta;
+                    if (waitTimeSpan == null || waitTimeSpan < new TimeSpan(0, 0, MinRetryWaitTime))
                     {
-                        waityTimeSpan = new TimeSpan(0, 0, MinRetryWaitTime);
+                        waitTimeSpan = new TimeSpan(0, 0, MinRetryWaitTime);
                     }
-                    await Task.Delay((TimeSpan)waityTimeSpan);
+                    await Task.Delay((TimeSpan)waitTimeSpan);
                 }
                 else
                 {

@@ -400,9 +400,9 @@ namespace LightboxCoreImpl
             string strQuery = JsonQuery;
             if (!string.IsNullOrEmpty(modelViewName))
             {
-               string prevViewId = Utils.Get3DViewablesInIndex(indexManifests[0]).Where(x => x.Value == modelViewName).FirstOrDefault().Key;
-               string viewId = Utils.Get3DViewablesInIndex(indexManifests[1]).Where(x => x.Value == modelViewName).FirstOrDefault().Key;
-               SetViewFilterQueryString(viewId, prevViewId);
+               string viewId = Utils.Get3DViewablesInIndex(indexManifests[0]).Where(x => x.Value == modelViewName).FirstOrDefault().Key;
+               string prevViewId = Utils.Get3DViewablesInIndex(indexManifests[1]).Where(x => x.Value == modelViewName).FirstOrDefault().Key;
+               SetViewFilterQueryString(prevViewId, viewId);
             }
 
 				var sqlBinaryExpr = Utils.GetSqlBinaryExpression(JsonQuery);
@@ -733,8 +733,8 @@ namespace LightboxCoreImpl
 
 				while (reader.Read())
 				{
-					FieldsDef fieldsDef1 = serializer.Deserialize<FieldsDef>(reader);
-					fieldsDef.Add(fieldsDef1.Key, new KeyValuePair<string, string>(fieldsDef1.Category, fieldsDef1.Name));
+					FieldsDef fieldDef = serializer.Deserialize<FieldsDef>(reader);
+					fieldsDef.Add(fieldDef.Key, new KeyValuePair<string, string>(fieldDef.Category, fieldDef.Name));
 				}
 
 			}

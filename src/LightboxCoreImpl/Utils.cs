@@ -112,20 +112,20 @@ namespace LightboxCoreImpl
                         // How long to wait in seconds
                         // The ex.Headers returns a dictionary of string messages and IEnumerables
                         // so you have to find out which item in the dictionary is relevant 
-                        int waitTimeInMs = 0;
+                        int waitTimeInSecs = 0;
                         ex.Headers.TryGetValue("Retry-After", out var waitTime);
                         if (waitTime != null && waitTime.Any())
                         {
-                            waitTimeInMs = Int32.TryParse(waitTime.First(), out waitTimeInMs) ? waitTimeInMs : ForgeEndpointsProxy.MinRetryWaitTime;
+                            waitTimeInSecs = Int32.TryParse(waitTime.First(), out waitTimeInSecs) ? waitTimeInSecs : ForgeEndpointsProxy.MinRetryWaitTime;
                         }
-                        if (waitTimeInMs < ForgeEndpointsProxy.MinRetryWaitTime)
+                        if (waitTimeInSecs < ForgeEndpointsProxy.MinRetryWaitTime)
                         {
-                            waitTimeInMs = ForgeEndpointsProxy.MinRetryWaitTime;
+                            waitTimeInSecs = ForgeEndpointsProxy.MinRetryWaitTime;
                         }
 
                         // wait as long as instructed
                         // and then proceed with the for() loop back around
-                        await Task.Delay(new TimeSpan(0, 0, waitTimeInMs));
+                        await Task.Delay(new TimeSpan(0, 0, waitTimeInSecs));
                     }
                 }
             }

@@ -113,11 +113,11 @@ namespace LightboxCoreImpl
             Rule retVal = null;
             if (_rules != null)
             {
-                foreach (Rule rx in _rules)
+                foreach (Rule rule in _rules)
                 {
-                    if (rx.Id == ruleId)
+                    if (rule.Id == ruleId)
                     {
-                        retVal = rx;
+                        retVal = rule;
                         break;
                     }
                 }
@@ -130,11 +130,11 @@ namespace LightboxCoreImpl
             List<Guid> retVal = new List<Guid>();
             if (_rules != null)
             {
-                foreach (Rule rx in _rules)
+                foreach (Rule rule in _rules)
                 {
-                    if (rx.Trigger == RuleTrigger.GetString(trigger))
+                    if (rule.Trigger == RuleTrigger.GetString(trigger))
                     {
-                        retVal.Add(rx.Id);
+                        retVal.Add(rule.Id);
                     }
                 }
             }
@@ -150,9 +150,9 @@ namespace LightboxCoreImpl
             List<Guid> retVal = new List<Guid>();
             if (_rules != null)
             {
-                foreach (Rule rx in _rules)
+                foreach (Rule rule in _rules)
                 {
-                    retVal.Add(rx.Id);
+                    retVal.Add(rule.Id);
                 }
             }
             return retVal;

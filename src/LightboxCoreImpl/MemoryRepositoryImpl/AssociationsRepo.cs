@@ -125,9 +125,9 @@ namespace LightboxCoreImpl.MemoryRepositoryImpl
                 {
                     // Item already added if already added for same local id and have the same reference id.
                     bool bAlreadyInCollection = false;
-                    foreach(var kpv in lstByLocalId)
+                    foreach(var assoc in lstByLocalId)
                     {
-                        if(kpv.ReferenceId == newEntity.ReferenceId)
+                        if(assoc.ReferenceId == newEntity.ReferenceId)
                         {
                             bAlreadyInCollection = true;
                             break;

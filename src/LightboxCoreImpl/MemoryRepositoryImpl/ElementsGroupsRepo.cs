@@ -224,14 +224,14 @@ namespace LightboxCoreImpl.MemoryRepositoryImpl
 			if (null != entity)
 			{
 				string strKey = GetKey(entity);
-				ElementsGroup lstEntity = null;
-				ElementsGroupByKey.TryGetValue(strKey, out lstEntity);
-				if (null != lstEntity)
+				ElementsGroup existingEntity = null;
+				ElementsGroupByKey.TryGetValue(strKey, out existingEntity);
+				if (null != existingEntity)
 				{
 					bRemoved = ElementsGroupByKey.Remove(strKey);
 					if (bRemoved)
 					{
-						ElementsGroupsById.Remove(lstEntity.Id);
+						ElementsGroupsById.Remove(existingEntity.Id);
 
 						foreach (string elemId in entity.ElementIds)
 						{
@@ -239,7 +239,7 @@ namespace LightboxCoreImpl.MemoryRepositoryImpl
 							List<ElementsGroup> lstElemsGrps = null;
 							if (ElementsGroupByElemIdInRef.TryGetValue(strElemKey, out lstElemsGrps))
 							{
-								lstElemsGrps.Remove(lstEntity);
+								lstElemsGrps.Remove(existingEntity);
 								if (lstElemsGrps.Count < 1)
 									ElementsGroupByElemIdInRef.Remove(strElemKey);
 							}
@@ -247,7 +247,7 @@ namespace LightboxCoreImpl.MemoryRepositoryImpl
 					}
 
 					if (bRemoved && null != EntitiesRemoved && !_bSkipEvents)
-						EntitiesRemoved(this, new RepositoryModifiedEventArgs<ElementsGroup>(new List<ElementsGroup>{ lstEntity }));
+						EntitiesRemoved(this, new RepositoryModifiedEventArgs<ElementsGroup>(new List<ElementsGroup>{ existingEntity }));
 				}
 			}
 			return bRemoved;

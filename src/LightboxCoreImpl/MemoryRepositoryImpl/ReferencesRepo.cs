@@ -33,9 +33,9 @@ namespace LightboxCoreImpl.MemoryRepositoryImpl
 			if (null != entity && -1 < entity.Id)
 			{
 				string strKey = GetKey(entity);
-				Reference updEntity = null;
-				ReferencesByHash.TryGetValue(strKey, out updEntity);
-				if (null == updEntity)
+				Reference existingEntity = null;
+				ReferencesByHash.TryGetValue(strKey, out existingEntity);
+				if (null == existingEntity)
 				{
 					bAdded = true;
 					ReferencesById.Add(entity.Id, entity);
@@ -54,9 +54,9 @@ namespace LightboxCoreImpl.MemoryRepositoryImpl
 			if (null != entity && (null != entity.ProjectId && null != entity.LineageId))
 			{
 				string strKey = GetKey(entity);
-				Reference lstEntity = null;
-				ReferencesByHash.TryGetValue(strKey, out lstEntity);
-				if (null == lstEntity)
+				Reference existingEntity = null;
+				ReferencesByHash.TryGetValue(strKey, out existingEntity);
+				if (null == existingEntity)
 				{
 					addedEntity = new Reference(entity);
 					addedEntity.Id = _nNextId++;
@@ -98,21 +98,21 @@ namespace LightboxCoreImpl.MemoryRepositoryImpl
 		public bool Remove(Reference entity)
 		{
 			bool bRemoved = false;
-			Reference lstEntity = null;
+			Reference existingEntity = null;
 			if (null != entity)
 			{
 				string strKey = GetKey(entity);
-				ReferencesByHash.TryGetValue(strKey, out lstEntity);
-				if (null != lstEntity)
+				ReferencesByHash.TryGetValue(strKey, out existingEntity);
+				if (null != existingEntity)
 				{
-					bRemoved = ReferencesById.Remove(lstEntity.Id);
+					bRemoved = ReferencesById.Remove(existingEntity.Id);
 					if (bRemoved)
 						ReferencesByHash.Remove(strKey);
 				}
 			}
 
 			if (EntitiesRemoved != null && bRemoved && !_bSkipEvents)
-				EntitiesRemoved(this, new RepositoryModifiedEventArgs<Reference>(new List<Reference> { lstEntity }));
+				EntitiesRemoved(this, new RepositoryModifiedEventArgs<Reference>(new List<Reference> { existingEntity }));
 			
 			return bRemoved;
 		}
@@ -142,19 +142,19 @@ namespace LightboxCoreImpl.MemoryRepositoryImpl
 			if (null != entity && (null != entity.ProjectId && null != entity.LineageId))
 			{
 				string strKey = GetKey(entity);
-				Reference lstEntity = null;
-				ReferencesByHash.TryGetValue(strKey, out lstEntity);
+				Reference existingEntity = null;
+				ReferencesByHash.TryGetValue(strKey, out existingEntity);
 
 				Reference origEntity = null;
 				ReferencesById.TryGetValue(entity.Id, out origEntity);
-				if (null != lstEntity && lstEntity == origEntity)
+				if (null != existingEntity && existingEntity == origEntity)
 				{
 					Reference updEntity = new Reference(entity);
 					ReferencesByHash[strKey] = updEntity;
 					ReferencesById[updEntity.Id] = updEntity;
 					bUpdated = true;
 					if (null != EntitiesModified && null != entity && !_bSkipEvents)
-						EntitiesModified(this, new RepositoryEntityModifiedArgs<Reference>(lstEntity, entity));
+						EntitiesModified(this, new RepositoryEntityModifiedArgs<Reference>(existingEntity, entity));
 				}
 			}
 			return bUpdated;

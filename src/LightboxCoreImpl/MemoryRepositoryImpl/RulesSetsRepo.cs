@@ -113,9 +113,9 @@ namespace LightboxCoreImpl.MemoryRepositoryImpl
 
             if (EntitiesRemoved != null && bRetVal && !_bSkipEvents)
             {
-                List<RulesSet> SearialEntites = new List<RulesSet>();
-                SearialEntites.Add(RemovedItem);
-                EntitiesRemoved(this, new RepositoryModifiedEventArgs<RulesSet>(SearialEntites));
+                List<RulesSet> removedEntities = new List<RulesSet>();
+                removedEntities.Add(RemovedItem);
+                EntitiesRemoved(this, new RepositoryModifiedEventArgs<RulesSet>(removedEntities));
             }
 
             return bRetVal;

@@ -31,8 +31,8 @@ namespace LightboxCoreImpl.UnitOfWork
 			}
 			else if (typeof(T) == typeof(ChangeInfo))
 			{
-				var chans_ent = ent as ChangeInfo;
-				strHash = $"{chans_ent.ReferenceId}.{chans_ent.ExternalId}";
+				var change_ent = ent as ChangeInfo;
+				strHash = $"{change_ent.ReferenceId}.{change_ent.ExternalId}";
 			}
 			else if (typeof(T) == typeof(ElementsGroup))
 			{
