@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Http;
 using System;
 using Newtonsoft.Json;
@@ -45,7 +46,7 @@ namespace LightboxCoreImpl
         {
             var response = await _endpointsProxy.CallForgeEndpoint($"{DesignDataPath(versionUrn)}/metadata/{viewName}", region);
             List<Tree<ModelViewObjectData>> data = null;
-            if (200 == (int)response.StatusCode)
+            if (HttpStatusCode.OK == response.StatusCode)
             {
                 data = ForgeAPIGateway.CreateObjectsHierarchy(JsonConvert.DeserializeObject<ModelViewMetadataResponse>(await response.Content.ReadAsStringAsync()));
             }
@@ -56,7 +57,7 @@ namespace LightboxCoreImpl
         {
             var response = await _endpointsProxy.CallForgeEndpoint($"{DesignDataPath(versionUrn)}/metadata/{viewName}/properties", region);
             List<ModelViewObjectProperties> data = null;
-            if (200 == (int)response.StatusCode)
+            if (HttpStatusCode.OK == response.StatusCode)
             {
                 data = JObject.Parse(await response.Content.ReadAsStringAsync()).SelectToken("data.collection")?.ToObject<List<ModelViewObjectProperties>>();
             }

@@ -27,10 +27,9 @@ namespace LightboxCoreImpl
             _httpClient = new HttpClient(new ForgeClientDelegatingHandler(() => authFn(), true));
 
             // custom http client for Content-Encoding
-            bool AutomaticDecompression = false;
             _httpClientNoDecompression = new HttpClient(new ForgeClientDelegatingHandler(
                                                 () => authFn(),
-                                                AutomaticDecompression));
+                                                automaticDecompression: false));
         }
 
         /// <summary>
@@ -111,7 +110,7 @@ namespace LightboxCoreImpl
                     throw new ApiRequestException($"Could not execute http request {requestUri.Split('/').Last()}: {e.Message}", e);
                 }
 
-                if (response?.StatusCode == (HttpStatusCode)429 &&
+                if (response?.StatusCode == HttpStatusCode.TooManyRequests &&
                     tryNo < MaxQueryRetries - 1) // Too Many Requests
                 {
                     var waitTimeSpan = response?.Headers?.RetryAfter?.Delta;

@@ -198,7 +198,7 @@ namespace LightboxCoreImpl
                         {
                             AdditionalProperties = new Dictionary<string, object>
                             {
-                                { $"s.externalId", true }
+                                { "s.externalId", true }
                             }
                         },
                         Contents = new IndexContents
@@ -395,19 +395,19 @@ namespace LightboxCoreImpl
         private class JsonCategoryResponse
         {
             // deserialized from json with fields
-            [JsonProperty(PropertyName = "p20d8441e")]
+            [JsonProperty(PropertyName = InternalCategoryKey.RevitCategory)]
             public String RevitCategory { get; set; }
 
-            [JsonProperty(PropertyName = "p5526d105")]
+            [JsonProperty(PropertyName = InternalCategoryKey.IFCClass)]
             public String IfcClass { get; set; }
 
             [JsonConverter(typeof(IfcClassv4ArrayConverter))]
-            [JsonProperty(PropertyName = "p3eaa2124")]
+            [JsonProperty(PropertyName = InternalCategoryKey.IFCClass_v4)]
             public List<String> IfcClass_v4 { get; set; }
 
-            [JsonProperty(PropertyName = "p22bd5046")]
+            [JsonProperty(PropertyName = InternalCategoryKey.DWGLayer)]
             public String DWGLayer { get; set; }
-            [JsonProperty(PropertyName = "p65060e7e")]
+            [JsonProperty(PropertyName = InternalCategoryKey.NWCCategory)]
             public String NWCCategory { get; set; }
 
             public string externalId { get; set; }

@@ -394,7 +394,7 @@ namespace LightboxCoreImpl
 
             if (!bSupportedByNucleus)
             {
-               throw new JobFailedException(string.Format("Unsupported file format (unstable ids between versions)")) { Reason = JobFailedException.FailureReason.UnsupportedFormat };
+               throw new JobFailedException("Unsupported file format (unstable ids between versions)") { Reason = JobFailedException.FailureReason.UnsupportedFormat };
             }
 
             string strQuery = JsonQuery;
@@ -527,7 +527,7 @@ namespace LightboxCoreImpl
 		private async Task<List<DiffJobStatus>> PostDiffJobAndWait(Guid projUid, DiffVersionsQueryRequest req, double timeoutSecs)
 		{
 			bool failures = false;
-			int nCount = timeoutSecs > 0 ? (int)Utils.MaxNumberOfJobStateQueries : 0;
+			int nCount = timeoutSecs > 0 ? Utils.MaxNumberOfJobStateQueries : 0;
 			var diffJobs = new List<DiffJobStatus>();
 
 			DiffJobStatusBatch jobStatusBatch = null;

@@ -58,7 +58,7 @@ namespace LightboxCoreImpl
 
                 // wait until all jobs have completed
                 int numCounter = Utils.MaxNumberOfJobStateQueries;
-                while ((jobsBatch = jobsStatus as IndexJobStatusBatch) != null && jobsBatch!.Data!.Any(x => x.State == JobState.Active || x.State == JobState.Loading) && numCounter-- > 0)
+                while ((jobsBatch = jobsStatus) != null && jobsBatch!.Data!.Any(x => x.State == JobState.Active || x.State == JobState.Loading) && numCounter-- > 0)
                 {
                     await Task.Delay(TimeSpan.FromSeconds(timeoutSecs)).ConfigureAwait(true);
 

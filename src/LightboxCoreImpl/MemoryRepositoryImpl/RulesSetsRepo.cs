@@ -103,7 +103,7 @@ namespace LightboxCoreImpl.MemoryRepositoryImpl
                 int RemoveId = FindRulesSetId(entity.Rules);
                 if (RemoveId > -1)
                 {
-                    var findRet = RulesSetById.TryGetValue(RemoveId, out RemovedItem);
+                    RulesSetById.TryGetValue(RemoveId, out RemovedItem);
                     if (null != RemovedItem)
                     {
                         bRetVal = RulesSetById.Remove(RemoveId);
@@ -155,7 +155,7 @@ namespace LightboxCoreImpl.MemoryRepositoryImpl
             if (null != entity)
             {
                 RulesSet Original = null;
-                var findRet = RulesSetById.TryGetValue(entity.Id, out Original);
+                RulesSetById.TryGetValue(entity.Id, out Original);
                 if (null != Original)
                 {
                     //update existing item

@@ -431,7 +431,7 @@ namespace LightboxCoreImpl.UnitOfWork
 						}
 						else
 						{
-							repoData.EntsModified[strOldHash] = new OldNew<T> { Old = e.Old, New = e.New }; ;
+							repoData.EntsModified[strOldHash] = new OldNew<T> { Old = e.Old, New = e.New };
 						}
 					}
 					else
