@@ -169,18 +169,10 @@ namespace LightboxCoreImpl
         {
             if (_rules != null)
             {
-                try
+                using (TextWriter writer = new StreamWriter(XmlFilePath))
                 {
-                    using (TextWriter writer = new StreamWriter(XmlFilePath))
-                    {
-                        var serializer = new XmlSerializer(typeof(List<Rule>));
-                        serializer.Serialize(writer, _rules);
-                    }
-                }
-                catch (Exception)
-                {
-                    // let the caller know the rules were not saved
-                    throw;
+                    var serializer = new XmlSerializer(typeof(List<Rule>));
+                    serializer.Serialize(writer, _rules);
                 }
             }
         }
